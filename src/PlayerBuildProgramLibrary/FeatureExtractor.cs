@@ -105,7 +105,7 @@ namespace PlayerBuildProgramLibrary
                         actionName: "FeatureExtractor",
                         targets: new NPath[] { featuresCheckedFile },
                         inputs: new NPath[] { assemblyPath },
-                        executableStringFor: $"warning BEP3000: Potential features used check turned off for assembly {assemblyPath}",
+                        executableStringFor: $"echo warning BEP3000: Potential features used check turned off for assembly {assemblyPath}",
                         commandLineArguments: Array.Empty<string>());
                 }
                 else

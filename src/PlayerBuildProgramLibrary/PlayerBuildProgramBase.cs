@@ -582,7 +582,7 @@ namespace PlayerBuildProgramLibrary
             var featuresArtifacts = $"{m_Artifacts}/Features";
             foreach (var pair in FeatureExtractor.Setup(FeatureChecks, assemblies, featuresArtifacts))
             {
-                yield return pair.Value;
+                yield return pair.Key;
             }
         }
 

@@ -70,21 +70,27 @@ namespace Example
         {
             try
             {
-                // A build system runs the program again when the file listings it used changed: the
+                // A build system runs the program again while the file listings it used change: the
                 // first pass lists linker and converter outputs before they exist.
-                for (var pass = 0; pass < 2; pass++)
+                string[] builtListing = null;
+                while (true)
                 {
                     using var program = new ExamplePlayerBuildProgram(args);
                     program.RunBuildProgram();
-                    Backend.Current.Build(m_PlayerAlias, new Dictionary<string, Action<object>> { ["GenerateNativePluginsForAssemblies"] = GenerateNativePlugins });
-                    if (pass == 1)
+                    var listing = Backend.Current.AllOutputFiles.Select(f => f.ToString()).ToArray();
+                    if (builtListing != null && listing.SequenceEqual(builtListing))
+                    {
                         Console.WriteLine($"Player built at {program.Destination.Parent.MakeAbsolute()}; uses Rigidbody: {program.Features.IsUsed("UnityEngine.Rigidbody")}");
+                        break;
+                    }
+                    Backend.Current.Build(m_PlayerAlias, new Dictionary<string, Action<object>> { ["GenerateNativePluginsForAssemblies"] = GenerateNativePlugins });
+                    builtListing = listing;
                 }
                 return 0;
             }
             catch (Exception e)
             {
-                Console.WriteLine("error: " + e.Message);
+                Console.WriteLine("The player build failed: " + e.Message);
                 return 1;
             }
         }

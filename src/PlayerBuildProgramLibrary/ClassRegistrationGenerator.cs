@@ -27,8 +27,8 @@ namespace PlayerBuildProgramLibrary
 
         class NativeType
         {
-            public string Name;
-            public string Module;
+            public string Name { get; set; }
+            public string Module { get; set; }
         }
 
         // The linker's report: { "modules": [ "Physics" ] }, the modules whose assemblies survived linking.

@@ -35,6 +35,7 @@ namespace Example
         protected override NPath BurstPluginSourcePath => "Burst";
         protected override string Il2CppPlatformName => "linux";
         protected override bool SupportsEngineStripping => true;
+        protected override bool SupportsStaticLibraryPlugins => true;
         protected override FeatureChecks FeatureChecks => new ExampleFeatureChecks();
 
         protected override PlatformBuildLogic MakePlatformBuildLogic(EnvironmentData data) => new PlatformBuildLogic();

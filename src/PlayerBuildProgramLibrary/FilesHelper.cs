@@ -118,8 +118,8 @@ public static class FilesHelper
     // Warning; by stripping invalid chars we can end up with the same filename for different files. This is a risk we take by not allowing invalid file names in our BuildProgram.
     public static NPath MakeValidFileName(this string unsafeFileName)
     {
-        // FormD splits accented letters into base letter plus combining mark, so the mark check
-        // below drops the accent and keeps the letter.
+        // FormD splits accented letters into base letter plus combining mark; a text element keeps
+        // the two together, so the marks are dropped from it below and the letter is kept.
         var normalizedFilename = unsafeFileName.Trim().Normalize(NormalizationForm.FormD);
         var validFileName = new StringBuilder();
         var charEnumerator = StringInfo.GetTextElementEnumerator(normalizedFilename);
@@ -138,7 +138,7 @@ public static class FilesHelper
             if (category == UnicodeCategory.NonSpacingMark)
                 continue;
 
-            validFileName.Append(grapheme);
+            validFileName.Append(string.Concat(grapheme.Where(c => CharUnicodeInfo.GetUnicodeCategory(c) != UnicodeCategory.NonSpacingMark)));
         }
 
         // Recompose to FormC; an input made only of invalid chars or whitespace yields an empty

@@ -100,8 +100,9 @@ namespace Bee.Core
 
         public void AddDependency(NPath target, NPath[] dependencies, DependencyKind kind = DependencyKind.Default)
         {
-            if (!m_Dependencies.TryGetValue(target.MakeAbsolute(), out var list))
-                m_Dependencies[target.MakeAbsolute()] = list = new List<NPath>();
+            var key = target.MakeAbsolute();
+            if (!m_Dependencies.TryGetValue(key, out var list))
+                m_Dependencies[key] = list = new List<NPath>();
             list.AddRange(dependencies);
         }
 

@@ -41,7 +41,7 @@ public class ModuleAsset
 
     public class PlatformModuleSetup
     {
-        public bool m_ObjectHideFlags {get; set;}
+        public int m_ObjectHideFlags {get; set;}
         
         public ModuleForReading[] modules { get; set; }
     }
@@ -51,6 +51,6 @@ public class ModuleAsset
         public string name { get; set; }
         public string[] dependencies { get; set; }
         public int strippable { get; set; }
-        public bool controlledByBuiltinPackage { get; set; }
+        public int controlledByBuiltinPackage { get; set; }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Bee.Core;
 using Example;
 using NiceIO;
@@ -41,6 +42,16 @@ namespace Tests
             project.Player["Architecture"] = "x64";
             File.WriteAllText(project.At("modules.asset"), "%YAML 1.1\n%TAG !u! tag:example.com,2011:\n--- !u!1 &1\n");
             AssertBuildFails(project, "Invalid modules asset file: modules.asset");
+        }
+
+        [Fact]
+        public void ModulesAsset_KeepsItsNumericFlags()
+        {
+            using var project = new SampleProject();
+            File.WriteAllText(project.At("modules.asset"), project.Read("modules.asset").Replace("m_ObjectHideFlags: 0", "m_ObjectHideFlags: 2"));
+            var asset = ModuleAsset.ReadFromFile(project.At("modules.asset")).contents;
+            Assert.Equal(2, asset.m_ObjectHideFlags);
+            Assert.Equal(1, asset.modules.Single(m => m.name == "Physics").controlledByBuiltinPackage);
         }
 
         [Fact]

@@ -229,26 +229,12 @@ namespace Bee.Core
         public static string Pick(string mac, string linux, string windows) => IsWindows ? windows : OperatingSystem.IsMacOS() ? mac : linux;
     }
 
+    /// <summary>Profiling sections are accepted and not timed: nothing reads the timings.</summary>
     public class TinyProfiler2
     {
         public static TinyProfiler2 Global { get; } = new TinyProfiler2();
-        public Dictionary<string, TimeSpan> Totals { get; } = new Dictionary<string, TimeSpan>();
-
-        sealed class Timing : IDisposable
-        {
-            public TinyProfiler2 Profiler;
-            public string Label;
-            public Stopwatch Watch = Stopwatch.StartNew();
-            public void Dispose() => Profiler.Totals[Label] = Profiler.Totals.GetValueOrDefault(Label) + Watch.Elapsed;
-        }
-
-        public IDisposable Section(string label) => new Timing { Profiler = this, Label = label };
-
-        public T Section<T>(string label, Func<T> func)
-        {
-            using (Section(label))
-                return func();
-        }
+        public IDisposable Section(string label) => null;
+        public T Section<T>(string label, Func<T> func) => func();
     }
 
     /// <summary>Data passed in or out of the build program: one JSON member per data class, named as the class.</summary>

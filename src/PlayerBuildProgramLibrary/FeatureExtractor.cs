@@ -96,7 +96,6 @@ namespace PlayerBuildProgramLibrary
             foreach (var assemblyPath in assemblies)
             {
                 var featuresCheckedFile = FeatureExtractor.GetFeatureCheckedFilePath(parent, assemblyPath);
-                var taskName = "FeatureExtract ";
 
                 // Flagged assemblies are not scanned; their action only echoes a warning.
                 if (featureChecks.IsWarningAssembly(assemblyPath))
@@ -111,7 +110,7 @@ namespace PlayerBuildProgramLibrary
                 else
                 {
                     Backend.Current.AddAction(
-                        taskName,
+                        "FeatureExtract ",
                         new[] { featuresCheckedFile },
                         new[] { assemblyPath },
                         (typeof(FeatureExtractor), nameof(FeatureExtractor.Run)),

@@ -143,7 +143,7 @@ public static class FilesHelper
 
         // Recompose to FormC; an input made only of invalid chars or whitespace yields an empty
         // path.
-        return (NPath)validFileName.ToString().Normalize(NormalizationForm.FormC);
+        return validFileName.ToString().Normalize(NormalizationForm.FormC);
     }
 
     /// <summary>

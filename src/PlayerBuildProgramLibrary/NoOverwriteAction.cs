@@ -17,7 +17,7 @@ public static class NoOverwriteAction
                 target,
             },
             inputs: new NPath[]{},
-            executableStringFor: $"echo placeholder",
+            executableStringFor: "echo placeholder",
             new string[]{},
             allowUnexpectedOutput: true,
             allowedOutputSubstrings: " ");

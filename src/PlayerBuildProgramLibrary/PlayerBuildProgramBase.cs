@@ -33,7 +33,7 @@ namespace PlayerBuildProgramLibrary
             // args[2] doubles as the optional input data path.
             m_Context = new BuildProgramContext(args.Skip(1).ToArray(), null);
 
-            ((Backend) m_Context.Backend).StevedoreSettings = new StevedoreSettings
+            m_Context.Backend.StevedoreSettings = new StevedoreSettings
             {
                 EnforceManifest = true,
 
@@ -71,7 +71,7 @@ namespace PlayerBuildProgramLibrary
             // Files with these extensions are compared by content hash, so regenerating identical
             // sources or json does not trigger rebuilds.
             m_Context.Backend.EmitDataForBeeWhy = EditorConfig.EmitDataForBeeWhy;
-            ((Backend) m_Context.Backend).AddExtensionToBeScannedByHashInsteadOfTimeStamp("winmd", "dll", "pdb", "cpp", "cc", "c", "hpp", "h", "json", "rsp", "xml", "txt", "config");
+            m_Context.Backend.AddExtensionToBeScannedByHashInsteadOfTimeStamp("winmd", "dll", "pdb", "cpp", "cc", "c", "hpp", "h", "json", "rsp", "xml", "txt", "config");
         }
 
         public static void EmitWarning(string msg) => Console.WriteLine("warning: " + msg);
@@ -260,11 +260,9 @@ namespace PlayerBuildProgramLibrary
 
             // need to copy the boot.config into the artifacts directory to be able to modify it
             // with the GUID.
-            List<NPath> allInputPaths = inputs;
-            // allInputPaths is the same list as inputs, so this path is also passed to the action.
             if (InputDataPath != null)
                 inputs.Add(InputDataPath);
-            Backend.Current.AddCSharpAction("AddBootConfigGUID", new[] { BootConfigArtifact }, allInputPaths.ToArray(), WriteBootConfigAction);
+            Backend.Current.AddCSharpAction("AddBootConfigGUID", new[] { BootConfigArtifact }, inputs.ToArray(), WriteBootConfigAction);
 
             return BootConfigArtifact;
         }
@@ -538,10 +536,10 @@ namespace PlayerBuildProgramLibrary
             var allOutputs = new List<NPath>();
 
             // Copy MetaData
-            var metaDataOutput = $"{Il2CppOutput}/data/Metadata";
+            NPath metaDataOutput = $"{Il2CppOutput}/data/Metadata";
             // Folders are checked during graph setup; the dummy.file placeholder is ignored so
             // empty outputs copy nothing.
-            if (((NPath)metaDataOutput).DirectoryExists())
+            if (metaDataOutput.DirectoryExists())
             {
                 allOutputs.AddRange(FilesHelper
                     .FilesIfNotEmptyOrDummy(metaDataOutput, true, "*", "dummy.file")
@@ -549,8 +547,8 @@ namespace PlayerBuildProgramLibrary
             }
 
             // Copy Resources
-            var resourcesOutput = $"{Il2CppOutput}/data/Resources";
-            if (CopyIl2CppResources && ((NPath)resourcesOutput).DirectoryExists())
+            NPath resourcesOutput = $"{Il2CppOutput}/data/Resources";
+            if (CopyIl2CppResources && resourcesOutput.DirectoryExists())
             {
                 allOutputs.AddRange(FilesHelper
                     .FilesIfNotEmptyOrDummy(resourcesOutput, true, "*", "dummy.file")
@@ -607,9 +605,7 @@ namespace PlayerBuildProgramLibrary
             {
                 var pluginOutputFolder = $"{Artifacts}/AsyncPluginsFromLinker";
                 var symbolOutputFolder = $"{Artifacts}/AsyncPluginsFromLinkerSymbols";
-                var backend = Backend.Current;
-
-                backend.AddRPCAction(new RPCActionArgs<GenerateNativePluginsForAssembliesArgs>
+                Backend.Current.AddRPCAction(new RPCActionArgs<GenerateNativePluginsForAssembliesArgs>
                 {
                     DisplayName = executableSettings.DisplayName,
                     Name = "GenerateNativePluginsForAssemblies",
@@ -976,7 +972,7 @@ namespace PlayerBuildProgramLibrary
             using var perfSection = TinyProfiler2.Global.Section("SetupCopyIl2CppContentsForIDEProject");
             return requestedPaths.SelectMany(dir =>
                 (dir == "build")
-                    ? FilesHelper.SetupCopyOfExistingFilesInDirectory($"{outputDir}/IL2CPP/{dir}/deploy", $"{EditorConfig.Il2CppPath.ToNPath().Parent}")
+                    ? FilesHelper.SetupCopyOfExistingFilesInDirectory($"{outputDir}/IL2CPP/{dir}/deploy", EditorConfig.Il2CppPath.ToNPath().Parent)
                     : FilesHelper.SetupCopyOfExistingFilesInDirectory($"{outputDir}/IL2CPP/{dir}", EditorConfig.Il2CppDir + '/' + dir)).ToArray();
         }
 

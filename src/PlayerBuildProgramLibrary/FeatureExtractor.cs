@@ -45,7 +45,7 @@ namespace PlayerBuildProgramLibrary
             public Feature[] featuresToCheck;
         }
 
-        private static void Run(CSharpActionContext ctx, FeatureExtractor.Data data)
+        private static void Run(CSharpActionContext ctx, Data data)
         {
             // Setup registers exactly one input assembly and one target file per action.
             var featuresCheckedPath = ctx.Targets[0];
@@ -53,7 +53,7 @@ namespace PlayerBuildProgramLibrary
 
             using (var referenceChecker = new AssemblyReferenceChecker())
             {
-                // We will ignore refercnes in system assemblies
+                // References in system assemblies are ignored when data.ignoreSystemDlls is set
                 referenceChecker.CollectReferences(new string[] { ctx.Inputs[0].ToString() }, assembliesParent.ToString(), true, data.ignoreSystemDlls);
 
                 var references = new List<string>();
@@ -88,14 +88,14 @@ namespace PlayerBuildProgramLibrary
         private static NPath GetFeatureCheckedFilePath(NPath parent, NPath assemblyPath)
         {
             // For example, Foo.dll maps to parent/Foo-FeaturesChecked.txt.
-            return parent.Combine(assemblyPath.FileNameWithoutExtension + FeatureExtractor.k_FeaturesCheckedExtension);
+            return parent.Combine(assemblyPath.FileNameWithoutExtension + k_FeaturesCheckedExtension);
         }
 
         public static IEnumerable<KeyValuePair<NPath, NPath>> Setup(FeatureChecks featureChecks, IEnumerable<NPath> assemblies, NPath parent)
         {
             foreach (var assemblyPath in assemblies)
             {
-                var featuresCheckedFile = FeatureExtractor.GetFeatureCheckedFilePath(parent, assemblyPath);
+                var featuresCheckedFile = GetFeatureCheckedFilePath(parent, assemblyPath);
 
                 // Flagged assemblies are not scanned; their action only echoes a warning.
                 if (featureChecks.IsWarningAssembly(assemblyPath))
@@ -113,8 +113,8 @@ namespace PlayerBuildProgramLibrary
                         "FeatureExtract ",
                         new[] { featuresCheckedFile },
                         new[] { assemblyPath },
-                        (typeof(FeatureExtractor), nameof(FeatureExtractor.Run)),
-                        new FeatureExtractor.Data
+                        (typeof(FeatureExtractor), nameof(Run)),
+                        new Data
                         {
                             ignoreSystemDlls = featureChecks.IgnoreSystemAssemblies,
                             featuresToCheck = featureChecks.Features.ToArray()

@@ -273,11 +273,11 @@ namespace PlayerBuildProgramLibrary
         /// Input 0 must be BootConfigSrc; the id is appended as a new "build-guid=" line with 32
         /// hex digits and no dashes.
         /// </summary>
-        static void WriteBootConfigAction(CSharpActionContext obj)
+        static void WriteBootConfigAction(CSharpActionContext ctx)
         {
-            var contents = obj.Inputs[0].ReadAllText();
+            var contents = ctx.Inputs[0].ReadAllText();
             contents += "build-guid=" +  Guid.NewGuid().ToString("N") + "\n";
-            obj.Targets[0].WriteAllText(contents);
+            ctx.Targets[0].WriteAllText(contents);
         }
 
         /// <summary>
@@ -470,7 +470,7 @@ namespace PlayerBuildProgramLibrary
             // PlatformBuildLogic is used without a null check here, so platforms building IL2CPP
             // must supply one.
             setup.PlatformBuildLogic.ConfigureGeneratedCodeProgram(setup.ConversionResult.GeneratedCode);
-            var compilationConfigurations = new Dictionary<ToolChain, BuiltNativeProgram>();
+            var builtNativePrograms = new Dictionary<ToolChain, BuiltNativeProgram>();
             CompilationRequestConfiguration compilationRequestConfiguration = null;
             foreach (var architecture in Architectures)
             {
@@ -486,15 +486,15 @@ namespace PlayerBuildProgramLibrary
                 // Only the last architecture's request is kept; metadata deployment below uses it,
                 // which is fine because metadata does not depend on architecture.
                 compilationRequestConfiguration = compileRequest;
-                var config = setup.ConversionResult.GeneratedCode.SetupSpecificConfiguration(
+                var builtNativeProgram = setup.ConversionResult.GeneratedCode.SetupSpecificConfiguration(
                     compileRequest,
                     Il2CppNativeProgramFormatFor(toolchain),
                     null);
-                config = setup.PlatformBuildLogic.PostProcessBuiltNativeProgram(config, setup.Il2CppData.ConversionRequest, compileRequest);
-                compilationConfigurations[toolchain] = config;
+                builtNativeProgram = setup.PlatformBuildLogic.PostProcessBuiltNativeProgram(builtNativeProgram, setup.Il2CppData.ConversionRequest, compileRequest);
+                builtNativePrograms[toolchain] = builtNativeProgram;
             }
 
-            var builtIL2CPPDeployables = SetupPostProcessingAndDeploymentOfIl2CppPrograms(compilationConfigurations, $"{Il2CppOutput}/build").ToArray();
+            var builtIL2CPPDeployables = SetupPostProcessingAndDeploymentOfIl2CppPrograms(builtNativePrograms, $"{Il2CppOutput}/build").ToArray();
 
             // With no deployables no metadata is deployed, and the Metadata folder copy later may
             // find nothing.
@@ -517,9 +517,9 @@ namespace PlayerBuildProgramLibrary
             {
                 // Prints in the "error: " form the caller recognises before rethrowing the
                 // original exception.
-                Console.WriteLine("error: Could not set up a toolchain for Architecture " + architecture.DisplayName +
-                                  ". Make sure you have the right build tools installed for il2cpp builds. Details:\n" +
-                                  e.Message);
+                EmitError("Could not set up a toolchain for Architecture " + architecture.DisplayName +
+                          ". Make sure you have the right build tools installed for il2cpp builds. Details:\n" +
+                          e.Message);
                 throw;
             }
         }
@@ -642,9 +642,9 @@ namespace PlayerBuildProgramLibrary
         {
             using var perfSection = TinyProfiler2.Global.Section("SetupUnityLinker");
 
-            // Unlike Il2CppConfig, a missing LinkerConfig leaves linker null and the first use
+            // Unlike Il2CppConfig, a missing LinkerConfig leaves linkerConfig null and the first use
             // below throws.
-            m_Context.InputData.TryGet<LinkerConfig>(out var linker);
+            m_Context.InputData.TryGet<LinkerConfig>(out var linkerConfig);
             var managedAssemblies = PlayerBuildConfig.ManagedAssemblies.ToNPaths().ToArray();
 
             // This is used to allow system assemblies to be transformed into intercepted AOT assemblies before being fed into the il2cpp.exe (AOT compiler).
@@ -656,7 +656,7 @@ namespace PlayerBuildProgramLibrary
             var buildLogic = new BuildLogic(environmentData);
             // Roots are assemblies the linker was told to process, plus project I18N assemblies,
             // which would otherwise be stripped away.
-            var rootAssemblies = managedAssemblies.Where(p => linker.AssembliesToProcess.Any(a => a == p.FileName)).Concat(i18nProjectAssemblies).ToArray();
+            var rootAssemblies = managedAssemblies.Where(p => linkerConfig.AssembliesToProcess.Any(a => a == p.FileName)).Concat(i18nProjectAssemblies).ToArray();
 
             // We find out all of the directories of the root assemblies, and throw them in a big list. They are all required to be in the inputs for the linker.
             var rootAssemblyDirectories = new HashSet<NPath>(rootAssemblies.Select(a => a.Parent));
@@ -671,9 +671,9 @@ namespace PlayerBuildProgramLibrary
             // something references them.
             managedAssemblies = managedAssemblies.Concat(AdditionalUnityLinkerInputDirectories.SelectMany(d => d.Files("*.winmd", false).Concat(d.Files("*.dll", false)))).ToArray();
 
-            var linkRequest = LinkRequestFor(linker, inputDirectories.ToArray(), rootAssemblies, managedAssemblies, LinkerOutput);
-            var otherFilesToLink = managedAssemblies.Concat(linker.LinkXmlFiles.ToNPaths()).Concat(new[] { linker.EditorToLinkerData, linker.ModulesAssetPath }.ToNPaths());
-            var allFilesInLinkArguments = buildLogic.SetupLinkWithExplicitInputFiles(linkRequest, otherFilesToLink.ToArray(), linker.AdditionalArgs);
+            var linkRequest = LinkRequestFor(linkerConfig, inputDirectories.ToArray(), rootAssemblies, managedAssemblies, LinkerOutput);
+            var otherFilesToLink = managedAssemblies.Concat(linkerConfig.LinkXmlFiles.ToNPaths()).Concat(new[] { linkerConfig.EditorToLinkerData, linkerConfig.ModulesAssetPath }.ToNPaths());
+            var allFilesInLinkArguments = buildLogic.SetupLinkWithExplicitInputFiles(linkRequest, otherFilesToLink.ToArray(), linkerConfig.AdditionalArgs);
             // Mono players copy stripped assemblies into the data folder; IL2CPP consumes them
             // from LinkerOutput instead.
             var linkerFiles = PlayerBuildConfig.ScriptingBackend == ScriptingBackend.Il2Cpp
@@ -693,14 +693,14 @@ namespace PlayerBuildProgramLibrary
 
             // With stripping disabled the linker writes no analytics, so an empty table is written
             // after the linker files exist.
-            if (linker.Ruleset == "Disabled")
+            if (linkerConfig.Ruleset == "Disabled")
             {
                 var analyticsFile = TextFile.Setup(LinkerOutput.Combine("analytics.json"), "{\"DataTable\":{}}");
                 allOutputs.Add(analyticsFile);
                 Backend.Current.AddDependency(analyticsFile, linkerFiles, DependencyKind.NonLumpable);
             }
 
-            // Generate native plugins for asemblies requested by the user
+            // Generate native plugins for assemblies requested by the user
            return linkerFiles.Concat(m_FeaturesCheckedList).Concat(allOutputs).Concat(SetupGenerateNativePluginsForAssembliesArgs(allManagedAssembliesOutput));
         }
 
@@ -746,15 +746,15 @@ namespace PlayerBuildProgramLibrary
             return outputCopiedPlugins;
         }
 
-        protected EnvironmentData EnvironmentDataFor(ConfigurationData _editorConfig, string _baselibDirectory = null) =>
+        protected EnvironmentData EnvironmentDataFor(ConfigurationData editorConfig, string baselibDirectory = null) =>
             new EnvironmentData
             {
-                DirectoryHoldingIL2CPP = _editorConfig.Il2CppPath.ToNPath().Parent.ToString(),
-                DirectoryHoldingUnityLinker = _editorConfig.UnityLinkerPath.ToNPath().Parent.ToString(),
-                Il2CppDistributionDirectory = _editorConfig.Il2CppDir,
-                BaselibDirectory = _baselibDirectory,
-                LinkerInvocationString = _editorConfig.UnityLinkerPath.InQuotes(),
-                Il2CppInvocationString = _editorConfig.Il2CppPath.InQuotes(),
+                DirectoryHoldingIL2CPP = editorConfig.Il2CppPath.ToNPath().Parent.ToString(),
+                DirectoryHoldingUnityLinker = editorConfig.UnityLinkerPath.ToNPath().Parent.ToString(),
+                Il2CppDistributionDirectory = editorConfig.Il2CppDir,
+                BaselibDirectory = baselibDirectory,
+                LinkerInvocationString = editorConfig.UnityLinkerPath.InQuotes(),
+                Il2CppInvocationString = editorConfig.Il2CppPath.InQuotes(),
                 PlatformDirectory = PlatformBuildTargetDir.ToString()
             };
 

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>One test a job, through the example's platform program on a copy of its sample.</summary>
+    /// <summary>One test for each part of the player build, through the example's platform program on a copy of its sample.</summary>
     public class PlayerBuildTests
     {
         const string Data = "Build/Game_Data";

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>The rules and error paths that the jobs rest on.</summary>
+    /// <summary>The rules and error paths that the player build rests on.</summary>
     public class RuleTests
     {
         static void AssertBuildFails(SampleProject project, string expected)
